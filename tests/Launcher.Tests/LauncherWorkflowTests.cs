@@ -1,6 +1,7 @@
 /*
  * The workflow's branches over test doubles of its ports.
  */
+using System.Collections.Concurrent;
 using System.ComponentModel;
 using Launcher.Application.Features.Launcher;
 using Launcher.Application.Features.Launcher.Ports;
@@ -56,15 +57,10 @@ public sealed class LauncherWorkflowTests
 
     private sealed class Recorder : IProgress<UpdateProgress>
     {
-        public List<UpdateProgress> Reports { get; } = [];
+        // The download's own Progress posts its reports from the thread pool.
+        public ConcurrentQueue<UpdateProgress> Reports { get; } = new();
 
-        public void Report(UpdateProgress value)
-        {
-            lock (Reports)
-            {
-                Reports.Add(value);
-            }
-        }
+        public void Report(UpdateProgress value) => Reports.Enqueue(value);
     }
 
     private static LauncherWorkflow Create(Ports ports) =>
@@ -80,7 +76,7 @@ public sealed class LauncherWorkflowTests
 
         Assert.True(result.IsSuccess);
         Assert.True(ports.UpdaterRan);
-        Assert.Equal(UpdateProgress.Downloading(0, null), recorder.Reports[0]);
+        Assert.Equal(UpdateProgress.Downloading(0, null), recorder.Reports.First());
         Assert.Equal(
             [UpdateStage.Extracting, UpdateStage.Installing, UpdateStage.Completed],
             recorder.Reports.Select(report => report.Stage).Where(stage => stage != UpdateStage.Downloading));
