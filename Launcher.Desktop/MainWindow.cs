@@ -86,7 +86,7 @@ public sealed class MainWindow : Window
         try
         {
             await using Stream stream = await _bannerImageClient.OpenReadAsync(bannerUri, CancellationToken.None);
-            MemoryStream image = new();
+            using MemoryStream image = new();
             await stream.CopyToAsync(image);
             image.Position = 0;
             _banner.Source = new Bitmap(image);
